@@ -1,0 +1,79 @@
+using MongoDB.Bson.Serialization;
+using Dalsalix.Zalvalor.GraphQL.Entity;
+using Dalsalix.Zalvalor.GraphQL.Infrastructure;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Dalsalix.Zalvalor.GraphQL.Extensions
+{
+    public class AssemblyLoaderServiceX : IAssemblyLoaderService
+    {
+        private static readonly IDictionary<string, Type> primaryEntityDefinations =
+            new SortedDictionary<string, Type>();
+        public Type GetType(string typeFullName)
+        {
+            if (!primaryEntityDefinations.ContainsKey(typeFullName))
+            {
+                return null;
+            }
+            return primaryEntityDefinations[typeFullName];
+        }
+
+        public Type GetEntityType(string entityName)
+        {
+            return primaryEntityDefinations.Values.FirstOrDefault(value => value.Name.Equals(entityName));
+        }
+
+        public static void ScanPrimaryEntities(string entityAssemblyRootDirectory, ILogger<TypeLoader> logger, List<Type> EntityTypes = null)
+        {
+            var zalvalorRootEntityBaseType = typeof(ZalvalorRootEntityBase);
+            var iRowLevelSecurityType = typeof(IRowLevelSecurity);
+
+            var entityTypes = TypeLoader.Load(entityAssemblyRootDirectory, "Entities",
+                type =>
+                    type.IsClass
+                    &&
+                    (zalvalorRootEntityBaseType.IsAssignableFrom(type))
+                    &&
+                    (iRowLevelSecurityType.IsAssignableFrom(type)) && (
+                            (EntityTypes != null && EntityTypes.Count > 0 && EntityTypes.Contains(type))
+                            || (EntityTypes == null || EntityTypes.Count == 0)
+                        )
+            );
+
+            foreach (var entityType in entityTypes)
+            {
+                if (!primaryEntityDefinations.Any(x => x.Key.Equals(entityType.FullName, StringComparison.InvariantCultureIgnoreCase)))
+                {
+                    LookupBsonClassMap(entityType);
+                    primaryEntityDefinations.Add(entityType.FullName, entityType);
+                    logger.LogInformation($"Entity {entityType.FullName} is loaded");
+                }
+            }
+            logger.LogInformation(string.Format("Scanner found a total of {0} entities.", primaryEntityDefinations.Count()));
+        }
+
+        private static void LookupBsonClassMap(Type entityType)
+        {
+            if (!BsonClassMap.IsClassMapRegistered(entityType))
+            {
+                BsonClassMap.LookupClassMap(entityType);
+            }
+        }
+
+        public Type GetConnectionEntityType()
+        {
+            return typeof(Connection);
+        }
+        public IEnumerable<Type> GetPdsEntityTypes()
+        {
+            return primaryEntityDefinations.Values
+                .Where(p =>
+                    typeof(ZalvalorRootEntityBase).IsAssignableFrom(p) &&
+                    typeof(IRowLevelSecurity).IsAssignableFrom(p) &&
+                    p.IsClass);
+        }
+    }
+}

@@ -1,0 +1,391 @@
+using Dalsalix.Zalvalor.GraphQL.Commands;
+using Dalsalix.Zalvalor.GraphQL.Entity;
+using Dalsalix.Zalvalor.GraphQL.Infrastructure;
+using Dalsalix.Zalvalor.GraphQL.Models;
+using Dalsalix.Zalvalor.Infrastructure;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using MongoDB.Driver;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Dalsalix.Zalvalor.GraphQL.Validators;
+using FluentValidation.Results;
+
+namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
+{
+    public class GenericPushUpdateCommandHandler : ICommandHandler<GenericPushUpdateCommand, GraphQlCommandResponse>
+    {
+        private static readonly string[] UpdateIgnoredPropertyNames = new string[]
+        {
+            "ItemId",
+            "RolesAllowedToRead",
+            "IdsAllowedToRead",
+            "RolesAllowedToWrite",
+            "IdsAllowedToWrite",
+            "RolesAllowedToUpdate",
+            "IdsAllowedToUpdate",
+            "RolesAllowedToDelete",
+            "IdsAllowedToDelete",
+            "CreateDate",
+            "CreatedBy",
+            "Language",
+            "TenantId",
+            "LastUpdateDate",
+            "LastUpdatedBy"
+        };
+
+        public ISecurityContextProvider SecurityDataProvider { get; set; }
+        public IBaseEntityValidator BaseEntityValidator { get; set; }
+        public RowLevelSecurityValidator RowLevelSecurityValidator { get; set; }
+        public IServiceClient ZalvalorBus { get; set; }
+        public IZalvalorMongoDbDataContextProvider MongoRepository { get; set; }
+        public IRedisCacheStorage RedisCacheStorage { get; set; }
+        public IAssemblyLoaderService AssemblyLoaderService { get; set; }
+        private readonly EntityCache entityCache;
+
+        public GenericPushUpdateCommandHandler(
+            IRedisCacheStorage redisCacheStorage,
+            IZalvalorMongoDbDataContextProvider repository,
+            ISecurityContextProvider securityDataProvider,
+            IBaseEntityValidator baseEntityValidator,
+            RowLevelSecurityValidator rowLevelSecurityValidator,
+            IServiceClient zalvalorBus,
+            IAssemblyLoaderService assemblyLoaderService,
+            EntityCache entityCache)
+        {
+            RedisCacheStorage = redisCacheStorage;
+            SecurityDataProvider = securityDataProvider;
+            BaseEntityValidator = baseEntityValidator;
+            RowLevelSecurityValidator = rowLevelSecurityValidator;
+            ZalvalorBus = zalvalorBus;
+            MongoRepository = repository;
+            AssemblyLoaderService = assemblyLoaderService;
+            this.entityCache = entityCache;
+        }
+
+        public async Task<GraphQlCommandResponse> HandleAsync(GenericPushUpdateCommand command)
+        {
+            var entityType = AssemblyLoaderService.GetType(command.TypeFullName);
+            var entityObject = (EntityBase)command.EntityData.ToObject(entityType);
+            var validate = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
+  
+            if (!validate.IsValid)
+            {
+                return new GraphQlCommandResponse(validate);
+            }
+
+            var authData = this.SecurityDataProvider.GetSecurityContext();
+
+            FilterDefinition<BsonDocument> filter = BsonSerializer.Deserialize<BsonDocument>(command.Filter);
+            filter = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter(filter, PdsActionEnum.Update, authData);
+
+            if (!string.IsNullOrEmpty(authData.OrganizationId))
+            {
+                var microservicesConfig = await entityCache.Get<MicroservicesConfig>(typeof(MicroservicesConfig).Name, string.Empty);
+                if (microservicesConfig != null && microservicesConfig.OrganizationalEntites != null && microservicesConfig.OrganizationalEntites.Contains(command.TypeName))
+                {
+                    filter &= Builders<BsonDocument>.Filter.Eq("OrganizationId", authData.OrganizationId);
+                }
+            }
+
+            var permissonValidate = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData);
+
+            if (!permissonValidate.IsValid)
+            {
+                return new GraphQlCommandResponse(permissonValidate);
+            }
+
+            var updates = BuildUpdatableAttributes(authData, command, entityType, entityObject);
+
+            await DoUpdateBasedOnFilter(command, updates, filter);
+
+            return ZalvalorBus
+                    .SendToExchange<GraphQlCommandResponse>(
+                        "GraphQlServiceExchange",
+                        CreateEventData(command),
+                        authData);
+        }
+
+        private ValidationResult ValidateAllObject(JObject EntityData, string TypeName, string Filter, Type entityType)
+        {
+            var validate = new ValidationResult();
+            var filterCollection = MongoRepository.GetTenantDataContext().GetCollection<BsonDocument>(TypeName + "s");
+            var filter = BsonSerializer.Deserialize<BsonDocument>(Filter);
+            var entityData = filterCollection.Find(filter).ToEnumerable();
+            var first = false;
+
+            foreach (var item in entityData)
+            {
+                IDictionary<string, object> ItemToUpdate = new System.Dynamic.ExpandoObject();
+                foreach (var data in EntityData)
+                {
+                    ItemToUpdate.Add(data.Key, data.Value);
+                }
+
+                var dataItem = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(item.ToDictionary()));
+
+                PropertyInfo[] properties = typeof(EntityBase).GetProperties();
+                foreach (var property in dataItem)
+                {
+                    if ((!properties.Any(p => p.Name == property.Key) && !ItemToUpdate.ContainsKey(property.Key)) || property.Key == "_id")
+                    {
+                        ItemToUpdate.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
+                    }
+                }
+                var entityObject = (EntityBase)JObject.FromObject(ItemToUpdate).ToObject(entityType);
+
+                var validator = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
+
+                if (!first)
+                {
+                    validate = validator;
+                    first = true;
+                }
+                else
+                {
+                    validate = validate.IsValid ? validator : validate;
+                }
+            }
+            return validate;
+        }
+
+        private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData)
+        {
+            ValidationResult validationResult = new ValidationResult();
+            var entityColumnPermisssion = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
+
+            if (authData.Roles == null || entityColumnPermisssion.Permissions == null
+                || !entityColumnPermisssion.Permissions.Any(p => authData.Roles.Contains(p)))
+            {
+                validationResult.Errors.Add(new ValidationFailure("Don't have permission to update entity", "Column level security failed"));
+                return validationResult;
+            }
+
+            foreach (var propertyInfo in updates)
+            {
+                if (UpdateIgnoredPropertyNames.Contains(propertyInfo.Key))
+                    continue;
+
+                if (!entityColumnPermisssion.Attributes.Any(a =>
+                    a.ColumnName == propertyInfo.Key && a.Permissions != null &&
+                    a.Permissions.Any(p => authData.Roles.Contains(p))))
+                {
+                    validationResult.Errors.Add(new ValidationFailure("Don't have permission to update column " + propertyInfo.Key, "Column level security failed"));
+                    return validationResult;
+                }
+            }
+
+            return validationResult;
+        }
+
+        private static Dictionary<string, object> BuildUpdatableAttributes(
+            SecurityContext authData,
+            GenericPushUpdateCommand command,
+            Type entityType,
+            object entityObject)
+        {
+            var updatedAttributes = new Dictionary<string, object>
+            {
+                {
+                    "LastUpdateDate",
+                    DateTime.UtcNow
+                },
+                {
+                    "LastUpdatedBy",
+                    authData.UserId.ToString()
+                }
+            };
+
+            foreach (var propertyInfo in command.EntityData)
+            {
+                if (UpdateIgnoredPropertyNames.Contains(propertyInfo.Key))
+                    continue;
+
+                var value = entityType.GetProperty(propertyInfo.Key)?.GetValue(entityObject);
+                updatedAttributes.Add(propertyInfo.Key, value);
+            }
+
+            return updatedAttributes;
+        }
+
+        private Task DoUpdateBasedOnFilter(
+            GenericPushUpdateCommand command,
+            IDictionary<string, object> updates,
+            FilterDefinition<BsonDocument> filter)
+        {
+            var document = MakeUpdatedDocument(updates);
+            bool hasArrayFilter = !string.IsNullOrWhiteSpace(command.ArrayFilter);
+
+            if (!string.IsNullOrWhiteSpace(command.UpdateQuery))
+            {
+                document.Add("$set", MakeUpdateQueryBosnDocument(command.UpdateQuery, command.TypeFullName, hasArrayFilter));
+            }
+
+            if (!string.IsNullOrWhiteSpace(command.PushQuery))
+            {
+                document.Add("$push", MakePushQueryBosnDocument(command.PushQuery, command.TypeFullName, hasArrayFilter));
+            }
+
+            var persistenceCollection = MongoRepository.GetTenantDataContext()
+                .GetCollection<BsonDocument>(command.TypeName + "s");
+
+            if (hasArrayFilter)
+            {
+                var arrayFilters = new List<ArrayFilterDefinition>
+                {
+                    new BsonDocumentArrayFilterDefinition<BsonDocument>(BsonSerializer.Deserialize<BsonDocument>(command.ArrayFilter))
+                };
+                UpdateOptions updateOptions = new UpdateOptions();
+                updateOptions.ArrayFilters = arrayFilters;
+                return persistenceCollection
+                    .UpdateManyAsync(filter, document, updateOptions);
+            }
+            return persistenceCollection
+                    .UpdateManyAsync(filter, document);           
+        }
+
+        private BsonDocument MakeUpdateQueryBosnDocument(string query, string typeFullName, bool hasArrayFilter)
+        {
+            if (hasArrayFilter)
+            {
+                return BsonSerializer.Deserialize<BsonDocument>(query);
+            }
+
+            try
+            {
+                var Type = AssemblyLoaderService.GetType(typeFullName);
+                var Query = JObject.Parse(query);
+                Dictionary<string, object> Attr = new Dictionary<string, object>();
+                string parent = string.Empty;
+
+                foreach (var item in Query)
+                {
+                    if (item.Value != null && item.Key.Contains(".$."))
+                    {
+                        var column = item.Key.Split(".$.");
+                        parent = column[0];
+                        Attr.Add(column[1], item.Value);
+                    }
+                }
+                Dictionary<string, IEnumerable<Dictionary<string, object>>> Upd = new Dictionary<string, IEnumerable<Dictionary<string, object>>>();
+                Upd.Add(parent, new Dictionary<string, object>[] { Attr });
+
+                var Token = JObject.Parse(JsonConvert.SerializeObject(Upd));
+                var Obj = Token.ToObject(Type);
+                var doc = new BsonDocument(true);
+
+                foreach (var item in Token)
+                {
+                    doc = ((IEnumerable<object>)Type.GetProperty(item.Key).GetValue(Obj)).FirstOrDefault().ToBsonDocument();
+                    doc.Remove("_t");
+                }
+
+                foreach (var key in Attr.Keys)
+                {
+                    if (!doc.Contains(".$."))
+                    {
+                        if (doc.Contains(key))
+                        {
+                            doc.Add(parent + ".$." + key, doc.GetValue(key));
+                        }
+                        doc.Remove(key);
+                    }
+                }
+                return doc.Any() ? doc : BsonSerializer.Deserialize<BsonDocument>(query);
+            }
+            catch { return BsonSerializer.Deserialize<BsonDocument>(query); }
+        }
+
+        private BsonDocument MakePushQueryBosnDocument(string query, string typeFullName, bool hasArrayFilter)
+        {
+            if (hasArrayFilter)
+            {
+                return BsonSerializer.Deserialize<BsonDocument>(query);
+            }
+
+            try
+            {
+                var Type = AssemblyLoaderService.GetType(typeFullName);
+                var Query = JObject.Parse(query.Replace("_id", "ItemId"));
+                Dictionary<string, object> Attr = new Dictionary<string, object>();
+
+                foreach (var item in Query)
+                {
+                    Attr.Add(item.Key, new IEnumerable<dynamic>[] { item.Value });
+                }
+
+                var Token = JObject.Parse(JsonConvert.SerializeObject(Attr));
+                var Obj = Token.ToObject(Type);
+                var pushDoc = new BsonDocument(true);
+
+                foreach (var item in Token)
+                {
+                    var doc = ((IEnumerable<object>)Type.GetProperty(item.Key).GetValue(Obj)).FirstOrDefault().ToBsonDocument();
+                    doc.Remove("_t");
+                    pushDoc.Add(item.Key, doc);
+                }
+                return pushDoc.Any() ? pushDoc : BsonSerializer.Deserialize<BsonDocument>(query);
+            }
+            catch { return BsonSerializer.Deserialize<BsonDocument>(query); }
+        }
+
+        private BsonDocument MakeUpdatedDocument(IDictionary<string, object> updates)
+        {
+            BsonDocument doc = new BsonDocument(true);
+
+            foreach (var update in updates)
+            {
+                var nameSpace = update.Value == null ? null : update.Value.GetType().Namespace;
+                var type = update.Value == null ? null : update.Value.GetType();
+                BsonDocument bson = new BsonDocument();
+                var isGeneric = update.Value != null && (type != null && type.IsArray);
+
+                if (nameSpace != null && !nameSpace.ToLower().StartsWith("system"))
+                {
+                    bson = ConvertBsonDocument<BsonDocument>(update);
+
+                }
+                else if (nameSpace == "System.Collections.Generic")
+                {
+                    isGeneric = true;
+                    bson = ConvertBsonDocument<BsonArray>(update, isGeneric);
+                }
+                else
+                {
+                    var value = update.Value != null ? BsonValue.Create(update.Value) : BsonNull.Value;
+                    bson = isGeneric && update.Key != "Tags" ? new BsonDocument(update.Key, new BsonDocument("$each", value)) : new BsonDocument(update.Key, value);
+                }
+
+                doc.Add(!isGeneric || update.Key == "Tags" ? "$set" : "$addToSet", bson);
+            }
+            return doc;
+        }
+
+        private static BsonDocument ConvertBsonDocument<T>(KeyValuePair<string, object> update, bool isGeneric = false) where T : BsonValue
+        {
+            try
+            {
+                var gerenerated = update.Value.ToBsonDocument().AsBsonValue["_v"];
+                return new BsonDocument(update.Key, gerenerated);
+            }
+            catch {
+                var serialized = BsonSerializer.Deserialize<T>(JsonConvert.SerializeObject(update.Value));
+                return isGeneric ? new BsonDocument(update.Key, new BsonDocument("$each", serialized)) : new BsonDocument(update.Key, serialized);
+            }
+        }
+
+        private GraphQlDataChangeEvent CreateEventData(GenericPushUpdateCommand command)
+        {
+            return new GraphQlDataChangeEvent
+            {
+                EventType = command.TypeName + ".Updated",
+                EventTriggeredByJsonPayload = JsonConvert.SerializeObject(command)
+            };
+        }
+    }
+}

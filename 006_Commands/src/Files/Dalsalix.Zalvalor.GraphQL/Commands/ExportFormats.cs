@@ -1,0 +1,7 @@
+namespace Dalsalix.Zalvalor.GraphQL.Commands
+{
+    public enum ExportFormats
+    {
+        CSV,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Dalsalix.Zalvalor.GraphQL.Queries
+{
+    public class GenericMongoQuery : GenericQuery
+    {
+        public GenericMongoQuery()
+        {
+            Filter = "{}";
+            Sort = "{}";
+        }
+    }
+}
