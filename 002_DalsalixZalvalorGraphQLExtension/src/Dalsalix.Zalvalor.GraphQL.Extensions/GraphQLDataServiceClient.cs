@@ -326,11 +326,11 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
 
             return bsonDocuments.Select(document => BsonSerializer.Deserialize<T>(document));
         }
-        public async Task<Abstractions.Response> ChangeSecurityPermissionAsync(IEnumerable<string> idsAllowedToDelete, IEnumerable<string> idsAllowedToRead, IEnumerable<string> idsAllowedToUpdate, IEnumerable<string> rolesAllowedToDelete, IEnumerable<string> rolesAllowedToRead, IEnumerable<string> rolesAllowedToUpdate, string filter, string referenceId, bool isArchiveRequired)
+        public async Task<Abstractions.Response> ChangeSecurityPermissionAsync<T>(IEnumerable<string> idsAllowedToDelete, IEnumerable<string> idsAllowedToRead, IEnumerable<string> idsAllowedToUpdate, IEnumerable<string> rolesAllowedToDelete, IEnumerable<string> rolesAllowedToRead, IEnumerable<string> rolesAllowedToUpdate, string filter, string referenceId, bool isArchiveRequired)
         {
             var result = await changeSecurityPermissionCommandHandler.HandleAsync(new ChangeSecurityPermissionCommand {
-                EntityFullName = string.Empty,
-                EntityName = string.Empty,
+                EntityFullName = typeof(T).FullName,
+                EntityName = typeof(T).Name,
                 Filter = filter,
                 IdsAllowedToDelete = idsAllowedToDelete.ToArray(),
                 IdsAllowedToRead = idsAllowedToRead.ToArray(),

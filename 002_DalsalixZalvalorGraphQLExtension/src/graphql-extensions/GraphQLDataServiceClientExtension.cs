@@ -4,7 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Dalsalix.Zalvalor.GraphQL.Abstractions;
 using Dalsalix.Zalvalor.GraphQL.CommandHandlers;
+using Dalsalix.Zalvalor.GraphQL.EntityBasedMetaData;
 using Dalsalix.Zalvalor.GraphQL.Infrastructure;
+using Dalsalix.Zalvalor.GraphQL.MetaDataContracts;
 using Dalsalix.Zalvalor.GraphQL.QueryHandlers;
 using Dalsalix.Zalvalor.GraphQL.Validators;
 using Dalsalix.Zalvalor.GraphQL.TagValidator;
@@ -24,6 +26,11 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
         {
             container.AddSingleton<IGraphQLDataServiceClient, GraphQLDataServiceClient>();
             container.AddSingleton<GenericMongoQueryHandler>();
+            container.AddSingleton<AggregateQueryHandler>();
+            container.AddSingleton<ExportEntityDataCommandHandler>();
+            container.AddSingleton<EntityExportCommandValidator>();
+            container.AddSingleton<IEntityMetaDataProvider, PdsEntityMetaDataProvider>();
+            container.AddSingleton<IEntityExportService, EntityExportService>();
             container.AddSingleton<GenericInsertCommandHandler>();
             container.AddSingleton<GenericDeleteCommandHandler>();
             container.AddSingleton<GenericUpdateCommandHandler>();

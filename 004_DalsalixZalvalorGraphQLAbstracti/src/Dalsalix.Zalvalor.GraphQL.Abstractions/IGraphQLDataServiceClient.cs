@@ -20,7 +20,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Abstractions
         IEnumerable<T> Query<T>(IEnumerable<string> fields, string filter, string sort, int pageNumber, int pageSize);
         IEnumerable<T> AggregateQuery<T>(IEnumerable<string> fields, string filter, string group, string sort, int pageNumber, int pageSize);
 
-        Task<Response> ChangeSecurityPermissionAsync(IEnumerable<string> idsAllowedToDelete, IEnumerable<string> idsAllowedToRead, IEnumerable<string> idsAllowedToUpdate, IEnumerable<string> rolesAllowedToDelete, IEnumerable<string> rolesAllowedToRead, IEnumerable<string> rolesAllowedToUpdate, string filter, string referenceId, bool isArchiveRequired);
+        Task<Response> ChangeSecurityPermissionAsync<T>(IEnumerable<string> idsAllowedToDelete, IEnumerable<string> idsAllowedToRead, IEnumerable<string> idsAllowedToUpdate, IEnumerable<string> rolesAllowedToDelete, IEnumerable<string> rolesAllowedToRead, IEnumerable<string> rolesAllowedToUpdate, string filter, string referenceId, bool isArchiveRequired);
         System.Type GetEntityType(string entityName);
     }
 }

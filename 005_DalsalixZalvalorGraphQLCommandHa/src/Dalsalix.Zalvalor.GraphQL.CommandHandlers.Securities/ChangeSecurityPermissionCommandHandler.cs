@@ -117,10 +117,10 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                                                             RolesAllowedToWrite = entity.RolesAllowedToWrite,
                                                             RolesAllowedToUpdate = entity.RolesAllowedToUpdate,
                                                             RolesAllowedToDelete = entity.RolesAllowedToDelete,
-                                                            ItemId = entity.ItemId,
+                                                            ItemId = Guid.NewGuid().ToString(),
                                                             EntityDataName = command.EntityName,
                                                             ReferenceId = command.ReferenceId,
-                                                            OldId = Guid.NewGuid().ToString()
+                                                            OldId = entity.ItemId
                                                         }), 
                                             assemblyType));
 

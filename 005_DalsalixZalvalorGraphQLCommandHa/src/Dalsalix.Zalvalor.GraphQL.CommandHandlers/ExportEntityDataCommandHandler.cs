@@ -6,6 +6,7 @@ using Dalsalix.Zalvalor.GraphQL.Commands;
 using Dalsalix.Zalvalor.GraphQL.Events;
 using Dalsalix.Zalvalor.GraphQL.Infrastructure;
 using Dalsalix.Zalvalor.GraphQL.Models;
+using Dalsalix.Zalvalor.GraphQL.Validators;
 using Dalsalix.Zalvalor.Infrastructure;
 using System;
 using System.Collections.Generic;
@@ -19,6 +20,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
         private readonly IEntityExportService entityExportService;
         private readonly IPushNotificationService pushNotificationService;
         private readonly ISecurityContextProvider securityContextProvider;
+        private readonly EntityExportCommandValidator validator;
 
         public IZalvalorMongoDbDataContextProvider MongoRepository { get; set; }
 
@@ -26,17 +28,25 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
         public ExportEntityDataCommandHandler(IEntityExportService entityExportService,
             IRedisCacheStorage redisCacheStorage, IZalvalorMongoDbDataContextProvider mongoRepository, 
-            IPushNotificationService pushNotificationService, ISecurityContextProvider securityContextProvider)
+            IPushNotificationService pushNotificationService, ISecurityContextProvider securityContextProvider,
+            EntityExportCommandValidator validator)
         {
             this.entityExportService = entityExportService;
             this.pushNotificationService = pushNotificationService;
             MongoRepository = mongoRepository;
             RedisCacheStorage = redisCacheStorage;
             this.securityContextProvider = securityContextProvider;
+            this.validator = validator;
         }
 
         public async Task<CommandResponse> HandleAsync(ExportEntityDataCommand command)
         {
+            var validationResult = await validator.ValidateAsync(command);
+            if (!validationResult.IsValid)
+            {
+                return new CommandResponse(validationResult);
+            }
+
             var response = new CommandResponse();
 
             var filter = (BsonSerializer.Deserialize<BsonDocument>(command.FilterQuery) ?? Builders<BsonDocument>.Filter.Empty)
@@ -44,7 +54,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             command.ProjectedFields = InjectColumnLevelSecurity(command, securityContextProvider.GetSecurityContext().Roles?.ToList());
 
-            var skip = Math.Max(0, command.PageNumber * command.PageSize);
+            var skip = Math.Max(0, (command.PageNumber - 1) * command.PageSize);
             var projection = new BsonDocument(command.ProjectedFields.Select(field => new KeyValuePair<string, object>(field, 1)));
             var sort = BsonSerializer.Deserialize<BsonDocument>(command.Sort);
             projection.Add(new BsonElement("_id", 0));
@@ -67,7 +77,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                     command.TimezoneOffset, command.DataSeparator, command.NewLineSeparator, command.FileId,
                     command.FileNameWithExtension);
 
-                await NotifyToClinetAsync(command.FileId, response.StatusCode.Equals(ResponseCode.Success),
+                await NotifyToClinetAsync(command.FileId, response.StatusCode.Equals(CommandResponseStatusCodeEnum.Success),
                     response.ErrorMessages.FirstOrDefault());
             }
             else

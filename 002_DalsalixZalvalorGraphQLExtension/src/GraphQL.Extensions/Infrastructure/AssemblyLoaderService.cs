@@ -1,6 +1,8 @@
 using MongoDB.Bson.Serialization;
 using Dalsalix.Zalvalor.GraphQL.Entity;
 using Dalsalix.Zalvalor.GraphQL.Infrastructure;
+using Dalsalix.Zalvalor.GraphQL.TagValidator;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -8,7 +10,7 @@ using System.Linq;
 
 namespace Dalsalix.Zalvalor.GraphQL.Extensions
 {
-    public class AssemblyLoaderServiceX : IAssemblyLoaderService
+    public class AssemblyLoaderService : IAssemblyLoaderService
     {
         private static readonly IDictionary<string, Type> primaryEntityDefinations =
             new SortedDictionary<string, Type>();
@@ -26,7 +28,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
             return primaryEntityDefinations.Values.FirstOrDefault(value => value.Name.Equals(entityName));
         }
 
-        public static void ScanPrimaryEntities(string entityAssemblyRootDirectory, ILogger<TypeLoader> logger, List<Type> EntityTypes = null)
+        public static void ScanPrimaryEntities(string entityAssemblyRootDirectory, ILogger<TypeLoader> logger, List<Type> EntityTypes = null, bool fromAppRootFolder = true)
         {
             var zalvalorRootEntityBaseType = typeof(ZalvalorRootEntityBase);
             var iRowLevelSecurityType = typeof(IRowLevelSecurity);
@@ -40,7 +42,8 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
                     (iRowLevelSecurityType.IsAssignableFrom(type)) && (
                             (EntityTypes != null && EntityTypes.Count > 0 && EntityTypes.Contains(type))
                             || (EntityTypes == null || EntityTypes.Count == 0)
-                        )
+                        ),
+                fromAppRootFolder
             );
 
             foreach (var entityType in entityTypes)
@@ -53,6 +56,23 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
                 }
             }
             logger.LogInformation(string.Format("Scanner found a total of {0} entities.", primaryEntityDefinations.Count()));
+        }
+
+        public static void ScanTagValidators(IServiceCollection container, string rootDirectory, ILogger<TypeLoader> logger, List<Type> tagValidatorTypes, bool fromAppRootFolder = true)
+        {
+            var validatorTypes = TypeLoader.Load(rootDirectory, "TagValidators",
+                type =>
+                    type.IsClass && !type.IsAbstract
+                    && (typeof(ITagSpecificValidator).IsAssignableFrom(type)
+                        || (type.BaseType is { IsGenericType: true } && type.GetMethod("IsSatisfiedby") != null))
+                    && (tagValidatorTypes == null || tagValidatorTypes.Count == 0 || tagValidatorTypes.Contains(type)),
+                fromAppRootFolder);
+
+            foreach (var validatorType in validatorTypes)
+            {
+                container.AddSingleton(validatorType);
+                logger.LogInformation($"Tag validator {validatorType.FullName} is registered");
+            }
         }
 
         private static void LookupBsonClassMap(Type entityType)

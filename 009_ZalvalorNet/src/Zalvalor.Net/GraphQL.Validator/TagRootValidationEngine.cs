@@ -32,7 +32,7 @@ public class TagRootValidationEngine : ITagRootValidationEngine
             }
             else
             {
-                validationResult = (rootValidator as Dalsalix.Zalvalor.GraphQL.TagValidator.ZalvalorRootEntityBaseValidator)!.IsSatisfiedby(entity);
+                validationResult = (rootValidator as ITagSpecificValidator)!.IsSatisfiedby(entity);
             }
 
             if (!validationResult.IsValid)
