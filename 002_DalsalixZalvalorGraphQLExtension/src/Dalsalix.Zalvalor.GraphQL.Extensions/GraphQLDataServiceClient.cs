@@ -135,14 +135,14 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
        
         static string BuildProjection(IEnumerable<string> projectedFields) 
         {
-            var dict = new Dictionary<string, string>();
+            var dict = new Dictionary<string, int>();
             foreach(var field in projectedFields)
             {
                 if(field.Equals("itemid",StringComparison.InvariantCultureIgnoreCase))
                 {
-                    dict.Add("_id", "1");
+                    dict.Add("_id", 1);
                 }
-                dict.Add(field, "1");
+                dict.Add(field, 1);
             }
             return JsonConvert.SerializeObject(dict);
         }

@@ -125,11 +125,11 @@ namespace Dalsalix.Zalvalor.GraphQL.QueryHandlers
         }
         private static BsonDocument BuildProjection(GenericMongoQuery query)
         {
-            Dictionary<string, string> entityProjection = new Dictionary<string, string>();
+            Dictionary<string, int> entityProjection = new Dictionary<string, int>();
             foreach (var queryProjectedField in query.ProjectedFields)
             {
                 AttributeMeta attribute = query.EntityMeta.AttributeMetas.First(p => p.Name.ToLower() == queryProjectedField.ToLower());
-                entityProjection.Add(attribute.Name.ToLower() == "itemid" ? "_id" : attribute.Name, "1");
+                entityProjection.Add(attribute.Name.ToLower() == "itemid" ? "_id" : attribute.Name, 1);
             }
 
             return new BsonDocument(entityProjection);
