@@ -57,22 +57,25 @@ function metaFields(spec) {
   return fields;
 }
 
+// Takes the $text clause out of the filter and keeps the documents that hold any of its words, as copies
+// that carry their score in each of scoreFields.
+function matchText(docs, filter, scoreFields) {
+  const search = takeText(filter);
+  if (search === undefined) return docs;
+  const words = search.toLowerCase().split(/\s+/).filter(Boolean);
+  return docs.map((doc) => [doc, textScore(doc, words)]).filter(([, score]) => score > 0)
+    .map(([doc, score]) => Object.assign({ ...doc }, ...scoreFields.map((field) => ({ [field]: score }))));
+}
+
 function find(db, cmd) {
   const filter = cmd.filter || {};
-  const search = takeText(filter);
-  let docs = new Query(filter).find(collection(db, cmd.find)).all();
   const projection = cmd.projection ? { ...cmd.projection } : undefined;
   const sort = cmd.sort ? { ...cmd.sort } : undefined;
-  const scoreFields = [...metaFields(projection), ...metaFields(sort)];
-  if (search !== undefined) {
-    const words = search.toLowerCase().split(/\s+/).filter(Boolean);
-    docs = docs.map((doc) => [doc, textScore(doc, words)]).filter(([, score]) => score > 0)
-      .map(([doc, score]) => Object.assign({ ...doc }, ...scoreFields.map((field) => ({ [field]: score }))));
-  }
+  const docs = matchText(collection(db, cmd.find), filter, [...metaFields(projection), ...metaFields(sort)]);
   for (const field of metaFields(projection)) projection[field] = 1;
   for (const field of metaFields(sort)) sort[field] = -1;
 
-  let cursor = new Query({}).find(docs, projection && Object.keys(projection).length ? projection : undefined);
+  let cursor = new Query(filter).find(docs, projection && Object.keys(projection).length ? projection : undefined);
   if (cmd.collation) cursor = cursor.collation(cmd.collation);
   if (sort && Object.keys(sort).length) cursor = cursor.sort(sort);
   if (cmd.skip) cursor = cursor.skip(cmd.skip);
@@ -82,7 +85,9 @@ function find(db, cmd) {
 
 function aggregate(db, cmd) {
   const options = cmd.collation ? { collation: cmd.collation } : {};
-  return cursorReply(db, cmd.aggregate, new Aggregator(cmd.pipeline, options).run(collection(db, cmd.aggregate)));
+  const first = cmd.pipeline[0] || {};
+  const docs = first.$match ? matchText(collection(db, cmd.aggregate), first.$match, []) : collection(db, cmd.aggregate);
+  return cursorReply(db, cmd.aggregate, new Aggregator(cmd.pipeline, options).run(docs));
 }
 
 function cursorReply(db, name, docs) {
