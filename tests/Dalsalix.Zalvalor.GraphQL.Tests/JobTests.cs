@@ -7,13 +7,16 @@ using Dalsalix.Zalvalor.DataDefination.Core.PrimaryEntities.PlatformDataService;
 using Dalsalix.Zalvalor.GraphQL.CommandHandlers;
 using Dalsalix.Zalvalor.GraphQL.Commands;
 using Dalsalix.Zalvalor.GraphQL.Events;
+using Dalsalix.Zalvalor.GraphQL.Extensions;
 using Dalsalix.Zalvalor.GraphQL.Infrastructure;
 using Dalsalix.Zalvalor.GraphQL.MetaDataContracts;
 using Dalsalix.Zalvalor.GraphQL.Models;
 using Dalsalix.Zalvalor.GraphQL.Queries;
 using Dalsalix.Zalvalor.GraphQL.QueryHandlers;
+using Dalsalix.Zalvalor.GraphQL.TagValidator;
 using Dalsalix.Zalvalor.Infrastructure;
 using Example.Entities;
+using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -67,6 +70,14 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
                 (await entityCache.Get<UserReadableData>("Book")).UserReadableFields);
             Assert.Equal(new[] { "Book" },
                 (await entityCache.Get<MicroservicesConfig>(nameof(MicroservicesConfig))).OrganizationalEntites);
+
+            var onlyListed = new ServiceCollection();
+            onlyListed.AddSingleton(fixture.Configuration);
+            onlyListed.AddLogging();
+            onlyListed.AddSingleton<ISecurityContextProvider>(fixture.Security);
+            onlyListed.AddGraphQLDataServiceClient(TagValidatorTypes: new List<Type> { typeof(TagValidatorRegistrationError) },
+                TenantIds: new[] { fixture.TenantId });
+            Assert.DoesNotContain(onlyListed, service => service.ServiceType == typeof(PublishedBookValidator));
         }
 
         [Fact]
@@ -173,7 +184,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
         public async Task Query_shows_only_the_items_and_columns_the_user_may_read()
         {
             var shared = NewBook("Shared");
-            shared.RolesAllowedToRead = new[] { "guest" };
+            shared.RolesAllowedToRead = new[] { "guest", "visitor" };
             await Inserted(shared);
             var own = await Inserted(NewBook("Own"));
             var fields = new[] { "ItemId", "Title", "Pages" };
@@ -181,9 +192,12 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             var annSees = fixture.Client.Query<Book>(fields, ById(shared, own), "{Title: 1}", 1, 10).ToList();
             fixture.As("bob", "guest");
             var bobSees = fixture.Client.Query<Book>(fields, ById(shared, own), "{Title: 1}", 1, 10).ToList();
+            fixture.As("carl", "visitor");
+            var carlSees = fixture.Client.Query<Book>(fields, ById(shared, own), "{Title: 1}", 1, 10).Single();
 
             Assert.Equal(new[] { "Own 100", "Shared 100" }, annSees.Select(b => $"{b.Title} {b.Pages}"));
             Assert.Equal(new[] { "Shared 0" }, bobSees.Select(b => $"{b.Title} {b.Pages}"));
+            Assert.Equal((shared.ItemId, null, 0), (carlSees.ItemId, carlSees.Title, carlSees.Pages));
         }
 
         [Fact]
@@ -219,6 +233,8 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             Assert.Equal("Emma", ((Book)await fixture.Client.GetItem("Book", ById(book))).Title);
             fixture.As("bob");
             Assert.False(await fixture.Client.ExistsAsync<Book>(ById(book)));
+            Assert.Null(await fixture.Client.GetItem<Book>(ById(book)));
+            Assert.Null(await fixture.Client.GetItem("Book", ById(book)));
         }
 
         [Fact]

@@ -144,6 +144,10 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
                 }
                 dict.Add(field, 1);
             }
+            if (dict.Count == 0)
+            {
+                dict.Add("_id", 1);
+            }
             return JsonConvert.SerializeObject(dict);
         }
 
@@ -263,7 +267,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
         private IEnumerable<string> InjectColumnLevelSecurity<T>(IEnumerable<string> projectedFields, List<string> roles)
         {
             var entityAttributes = this.redisCacheStorage.Get<EntityColumnPermisssion>(typeof(T).Name, "").GetAwaiter().GetResult();
-            if(entityAttributes.Attributes == null)
+            if(entityAttributes?.Attributes == null)
             {
                 return new List<string>();
             }
@@ -363,7 +367,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
 
             var obj = await collection.Find(builder).FirstOrDefaultAsync();
 
-            return BsonSerializer.Deserialize<T>(obj);
+            return obj == null ? default : BsonSerializer.Deserialize<T>(obj);
         }
 
         public async Task<object> GetItem(string entityName, string filter)
@@ -379,7 +383,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
             var obj = await collection.Find(builder).FirstOrDefaultAsync();
 
             var entityType = GetEntityType(entityName);
-            return BsonSerializer.Deserialize(obj, entityType); 
+            return obj == null ? null : BsonSerializer.Deserialize(obj, entityType); 
         }
     }
 }

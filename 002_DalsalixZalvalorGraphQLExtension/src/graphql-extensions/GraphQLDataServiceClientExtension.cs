@@ -68,7 +68,8 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
 
             LoadTypes(container, EntityTypes, TagValidatorTypes, fromAppRootFolder);
 
-            new CachedDataLoader(container.BuildServiceProvider()).Boot(TenantIds).GetAwaiter().GetResult();
+            using var bootServiceProvider = container.BuildServiceProvider();
+            new CachedDataLoader(bootServiceProvider).Boot(TenantIds).GetAwaiter().GetResult();
         }
 
         private static void LoadTypes(
@@ -77,7 +78,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
             List<Type> TagValidatorTypes,
             bool fromAppRootFolder = true)
         {
-            var serviceProvider = container.BuildServiceProvider();
+            using var serviceProvider = container.BuildServiceProvider();
             var typeLoaderLogger = serviceProvider.GetService<ILogger<TypeLoader>>();
             var configuration = serviceProvider.GetService<IConfiguration>();
             var appRoot = configuration["AssemblyRootDirectory"];
@@ -92,7 +93,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
                 container,
                 appRoot,
                 typeLoaderLogger,
-                null,
+                TagValidatorTypes,
                 fromAppRootFolder);
         }
     }
