@@ -104,7 +104,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             var book = await Inserted(NewBook("Emma"));
 
             var response = await fixture.Client.UpdateAsync<Book>(
-                new Dictionary<string, object> { ["Title"] = "Emma, annotated", ["Pages"] = 120 }, ById(book));
+                new Dictionary<string, object> { ["ItemId"] = book.ItemId, ["Title"] = "Emma, annotated", ["Pages"] = 120 }, ById(book));
             await fixture.Get<GenericUpdateCommandHandler>().HandleAsync(new GenericUpdateCommand
             {
                 TypeName = "Book", TypeFullName = typeof(Book).FullName, Filter = ById(book),
@@ -124,12 +124,16 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             book.Chapters = new[] { new Chapter { ChapterId = "1", Name = "Beginnings" } };
             await Inserted(book);
 
-            var pushed = await fixture.Client.PushUpdateAsync<Book>(NoUpdates, ById(book), null,
-                "{Chapters: {ChapterId: '2', Name: 'Middle'}}", null);
+            var pushed = await fixture.Client.PushUpdateAsync<Book>(new Dictionary<string, object> { ["ItemId"] = book.ItemId },
+                ById(book), null, "{Chapters: {ChapterId: '2', Name: 'Middle'}}", null);
             var changed = await fixture.Client.PushUpdateAsync<Book>(NoUpdates, ById(book),
                 "{'Chapters.$[c].Name': 'Opening'}", null, "{'c.ChapterId': '1'}");
 
+            var rights = await fixture.Client.PushUpdateAsync<Book>(NoUpdates, ById(book), "{RolesAllowedToRead: ['guest']}", null, null);
+
             Assert.True(pushed.Success && changed.Success);
+            Assert.Equal(new[] { "Column level security failed" }, rights.ErrorMessages);
+            Assert.Null(Stored(book).RolesAllowedToRead);
             Assert.Equal(new[] { "1 Opening", "2 Middle" }, Stored(book).Chapters.Select(c => $"{c.ChapterId} {c.Name}"));
         }
 
@@ -140,10 +144,15 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             book.Chapters = new[] { new Chapter { ChapterId = "1", Name = "Beginnings" }, new Chapter { ChapterId = "2", Name = "End" } };
             await Inserted(book);
 
-            var response = await fixture.Client.PullUpdateAsync<Book>(NoUpdates, ById(book), "{Chapters: {ChapterId: '2'}}", null, null);
+            var response = await fixture.Client.PullUpdateAsync<Book>(new Dictionary<string, object> { ["ItemId"] = book.ItemId, ["Title"] = "Dune II" },
+                ById(book), "{Chapters: {ChapterId: '2'}}", null, null);
+            var rights = await fixture.Client.PullUpdateAsync<Book>(NoUpdates, ById(book), "{IdsAllowedToRead: 'ann'}", null, null);
 
             Assert.True(response.Success);
             Assert.Equal(new[] { "1" }, Stored(book).Chapters.Select(c => c.ChapterId));
+            Assert.Equal("Dune II", Stored(book).Title);
+            Assert.Equal(new[] { "Column level security failed" }, rights.ErrorMessages);
+            Assert.Equal(new[] { "ann" }, Stored(book).IdsAllowedToRead);
         }
 
         [Fact]
@@ -281,6 +290,8 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
 
             var response = await handler.HandleAsync(export);
             var refused = await handler.HandleAsync(tooLarge);
+            fixture.Security.Context = new SecurityContext { UserId = "ann", TenantId = fixture.TenantId };
+            var noRoles = await handler.HandleAsync(Export(10));
 
             string FileOf(ExportEntityDataCommand command) => Path.Combine(fixture.Configuration["ExportDirectory"], command.FileId + ".csv");
             Assert.Equal(CommandResponseStatusCodeEnum.Success, response.StatusCode);
@@ -288,6 +299,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             Assert.Contains("\\\"success\\\":true", JsonConvert.SerializeObject(fixture.Bus.Sent.Last(sent => sent.Name == "notification").Message));
             Assert.Contains("PageSize should not be greater than 100", refused.ErrorMessages);
             Assert.False(File.Exists(FileOf(tooLarge)));
+            Assert.Equal(new[] { "Failed to qualify EntityPermissions" }, noRoles.ErrorMessages);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Dalsalix.Zalvalor.GraphQL.CommandHandlers;
 using Dalsalix.Zalvalor.GraphQL.Commands;
 using Dalsalix.Zalvalor.GraphQL.Events;
 using Dalsalix.Zalvalor.GraphQL.Infrastructure;
@@ -12,6 +13,7 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 using MongoDB.Driver;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Dalsalix.Zalvalor.GraphQL.Tests
@@ -90,9 +92,15 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             fixture.As("bob", "guest");
             var noColumn = await fixture.Client.UpdateAsync<Book>(pages, JobTests.ById(book));
             var title = await fixture.Client.UpdateAsync<Book>(new Dictionary<string, object> { ["Title"] = "Emma!" }, JobTests.ById(book));
+            var increment = await fixture.Get<GenericUpdateCommandHandler>().HandleAsync(new GenericUpdateCommand
+            {
+                TypeName = "Book", TypeFullName = typeof(Book).FullName, Filter = JobTests.ById(book),
+                EntityData = new JObject(), IncQuery = "{Pages: 5}"
+            });
 
             Assert.Equal(new[] { "Current user does not have permission to update the entity" }, noRight.ErrorMessages);
             Assert.Equal(new[] { "Column level security failed" }, noColumn.ErrorMessages);
+            Assert.Equal(new[] { "Column level security failed" }, increment.ErrorMessages);
             Assert.True(title.Success);
         }
 

@@ -57,7 +57,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Validators
                 }
                 var allowedPermissions = entityPermission.Permissions.ToList();
                 SecurityDataProvider.GetSecurityContext();
-                return allowedPermissions.Any(p => requestSecurityContext.Contains(p));
+                return allowedPermissions.Any(p => requestSecurityContext?.Contains(p) == true);
             }
     }
 }

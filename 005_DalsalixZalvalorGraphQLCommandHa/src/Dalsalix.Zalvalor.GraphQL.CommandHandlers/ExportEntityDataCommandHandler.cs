@@ -52,7 +52,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             var filter = (BsonSerializer.Deserialize<BsonDocument>(command.FilterQuery) ?? Builders<BsonDocument>.Filter.Empty)
                                                                                         .InjectRowLevelSecurityFilter(PdsActionEnum.ExportData, securityContextProvider.GetSecurityContext(), securityContextProvider.GetSecurityContext().Roles?.ToList());
 
-            command.ProjectedFields = InjectColumnLevelSecurity(command, securityContextProvider.GetSecurityContext().Roles?.ToList());
+            command.ProjectedFields = InjectColumnLevelSecurity(command, securityContextProvider.GetSecurityContext().Roles?.ToList() ?? new List<string>());
 
             var skip = Math.Max(0, (command.PageNumber - 1) * command.PageSize);
             var projection = new BsonDocument(command.ProjectedFields.Select(field => new KeyValuePair<string, object>(field, 1)));

@@ -115,7 +115,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             {
                 foreach (var item in (IList)obj)
                 {
-                    
+                    if (item == null) continue;
                     validationResult = ValidateAllChild(validationResult, item, isInsert);
 
                     if (!validationResult.IsValid)

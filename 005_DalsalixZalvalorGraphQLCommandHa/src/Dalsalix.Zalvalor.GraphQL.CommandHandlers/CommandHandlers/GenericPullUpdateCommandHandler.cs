@@ -102,7 +102,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                         }
                         else
                         {
-                            MutatedObject.Add("ItemId", property.Value);
+                            MutatedObject["ItemId"] = property.Value;
                         }
                     }
                     else
@@ -156,7 +156,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             var pushQuery = string.IsNullOrEmpty(command.PushQuery) ? null : BsonSerializer.Deserialize<BsonDocument>(command.PushQuery);
             var arrayFilter = string.IsNullOrEmpty(command.ArrayFilter) ? null : BsonSerializer.Deserialize<BsonDocument>(command.ArrayFilter);
 
-            validationResult = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData);
+            validationResult = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData, updateQuery, pushQuery);
 
             if (!validationResult.IsValid)
             {
@@ -170,7 +170,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             return ZalvalorBus.SendToExchange<GraphQlCommandResponse>("GraphQlServiceExchange", CreateEventData(command), authData);
         }
 
-        private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData)
+        private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData, params BsonDocument[] queries)
         {
             var validationResult = new ValidationResult();
             var EntityColumnPermisssion = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
@@ -188,6 +188,15 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 if (!columnPermission)
                 {
                     validationResult.Errors.Add(new ValidationFailure($"Don't have permission to update column {propertyInfo.Key}", "Column level security failed"));
+                    return validationResult;
+                }
+            }
+
+            foreach (var column in queries.Where(query => query != null).SelectMany(query => query.Names).Select(name => name.Split('.')[0]))
+            {
+                if (UpdateIgnoredPropertyNames.Contains(column) || !EntityColumnPermisssion.Attributes.Any(a => a.ColumnName == column && a.Permissions != null && a.Permissions.Any(p => authData.Roles.Contains(p))))
+                {
+                    validationResult.Errors.Add(new ValidationFailure($"Don't have permission to update column {column}", "Column level security failed"));
                     return validationResult;
                 }
             }
@@ -222,7 +231,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
         private Task DoUpdateBasedOnFilter(string entityName, IDictionary<string, object> updates, FilterDefinition<BsonDocument> filter,
                     BsonDocument updateQuery, BsonDocument pushQuery, BsonDocument arrayFilter)
         {
-            var bsonDocument = new BsonDocument(true);
+            var bsonDocument = GenericUpdateCommandHandler.MakeUpdatedDocument(updates);
 
             if (updateQuery != null)
             {

@@ -78,7 +78,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 ? null
                 : BsonSerializer.Deserialize<BsonDocument>(command.IncQuery);
 
-            var validationResult = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData);
+            var validationResult = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData, incQuery);
 
             if (validationResult.IsValid == false)
             {
@@ -146,8 +146,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                     if (!properties.Any(p => p.Name == property.Key) && !mergedData.ContainsKey(property.Key) ||
                         property.Key == "_id")
                     {
-                        mergedData.Add(property.Key == "_id" ? "ItemId" : property.Key,
-                            property.Value);
+                        mergedData[property.Key == "_id" ? "ItemId" : property.Key] = property.Value;
                     }
                 }
 
@@ -170,7 +169,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
         }
 
         private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates,
-            SecurityContext authData)
+            SecurityContext authData, params BsonDocument[] queries)
         {
             ValidationResult validationResult = new ValidationResult();
 
@@ -194,6 +193,20 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 {
                     validationResult.Errors.Add(new ValidationFailure(
                         "Don't have permission to update column " + propertyInfo.Key,
+                        "Column level security failed"));
+                    return validationResult;
+                }
+            }
+
+            foreach (var column in queries.Where(query => query != null).SelectMany(query => query.Names).Select(name => name.Split('.')[0]))
+            {
+                if (UpdateIgnoredPropertyNames.Contains(column)
+                    || !allowedColumns.Attributes.Any(ep =>
+                        ep.ColumnName == column && ep.Permissions != null &&
+                        ep.Permissions.Any(p => authData.Roles.Contains(p))))
+                {
+                    validationResult.Errors.Add(new ValidationFailure(
+                        "Don't have permission to update column " + column,
                         "Column level security failed"));
                     return validationResult;
                 }
@@ -258,7 +271,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             return collection.UpdateManyAsync(filter, update);
         }
 
-        private BsonDocument MakeUpdatedDocument(IDictionary<string, object> updates)
+        internal static BsonDocument MakeUpdatedDocument(IDictionary<string, object> updates)
         {
             BsonDocument update = new BsonDocument(true);
             foreach (KeyValuePair<string, object> item in updates)

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Dalsalix.Zalvalor.GraphQL.Validators;
 using FluentValidation.Results;
@@ -93,7 +94,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 }
             }
 
-            var permissonValidate = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData);
+            var permissonValidate = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData, command.UpdateQuery, command.PushQuery);
 
             if (!permissonValidate.IsValid)
             {
@@ -134,7 +135,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 {
                     if ((!properties.Any(p => p.Name == property.Key) && !ItemToUpdate.ContainsKey(property.Key)) || property.Key == "_id")
                     {
-                        ItemToUpdate.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
+                        ItemToUpdate[property.Key == "_id" ? "ItemId" : property.Key] = property.Value;
                     }
                 }
                 var entityObject = (EntityBase)JObject.FromObject(ItemToUpdate).ToObject(entityType);
@@ -154,7 +155,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             return validate;
         }
 
-        private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData)
+        private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData, params string[] queries)
         {
             ValidationResult validationResult = new ValidationResult();
             var entityColumnPermisssion = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
@@ -176,6 +177,18 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                     a.Permissions.Any(p => authData.Roles.Contains(p))))
                 {
                     validationResult.Errors.Add(new ValidationFailure("Don't have permission to update column " + propertyInfo.Key, "Column level security failed"));
+                    return validationResult;
+                }
+            }
+
+            foreach (var column in queries.Where(query => !string.IsNullOrWhiteSpace(query))
+                         .SelectMany(query => BsonSerializer.Deserialize<BsonDocument>(query).Names).Select(name => name.Split('.')[0]))
+            {
+                if (UpdateIgnoredPropertyNames.Contains(column) || !entityColumnPermisssion.Attributes.Any(a =>
+                    a.ColumnName == column && a.Permissions != null &&
+                    a.Permissions.Any(p => authData.Roles.Contains(p))))
+                {
+                    validationResult.Errors.Add(new ValidationFailure("Don't have permission to update column " + column, "Column level security failed"));
                     return validationResult;
                 }
             }
@@ -311,7 +324,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             try
             {
                 var Type = AssemblyLoaderService.GetType(typeFullName);
-                var Query = JObject.Parse(query.Replace("_id", "ItemId"));
+                var Query = JObject.Parse(Regex.Replace(query, @"\b_id\b(?=['""]?\s*:)", "ItemId"));
                 Dictionary<string, object> Attr = new Dictionary<string, object>();
 
                 foreach (var item in Query)
