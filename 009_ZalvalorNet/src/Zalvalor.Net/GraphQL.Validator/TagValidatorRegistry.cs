@@ -63,7 +63,7 @@ public class TagValidatorRegistry : ITagValidatorRegistry
             {
                 if (!reg.ValidationRequire) continue;
                 var validatorType = Type.GetType($"{reg.ValidatorType}, TagValidators");
-                var validator = serviceProvider.GetService(validatorType);
+                var validator = validatorType == null ? null : serviceProvider.GetService(validatorType);
                 if (validator == null)
                 {
                     var errMsg =

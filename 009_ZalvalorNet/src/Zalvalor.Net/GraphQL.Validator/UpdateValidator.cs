@@ -50,6 +50,6 @@ public class UpdateWithFilterValidator : AbstractValidator<EntityBase>
             validationResults.Add(tagBasedValidationEngine.ValidateByTags(entity));
         }
 
-        return validationResults.FirstOrDefault();
+        return validationResults.FirstOrDefault(result => !result.IsValid) ?? new FluentValidation.Results.ValidationResult();
     }
 }
