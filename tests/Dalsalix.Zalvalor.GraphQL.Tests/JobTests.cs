@@ -225,7 +225,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             });
 
             Assert.Equal(("en", 250), (byLanguage.ItemId, byLanguage.Pages));
-            Assert.Equal(3, response.TotalCount);
+            Assert.Equal(2, response.TotalCount);
             Assert.Equal(new[] { "draft 1", "published 3" },
                 response.Data.Select(group => (IDictionary<string, object>)group).Select(g => $"{g["_id"]} {g["Count"]}"));
         }

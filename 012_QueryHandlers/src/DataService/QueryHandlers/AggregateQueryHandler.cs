@@ -76,7 +76,7 @@ namespace Dalsalix.Zalvalor.GraphQL.QueryHandlers
 
             if (query.ReturnCount)
             {
-                response.TotalCount= collection.CountDocuments(filter);
+                response.TotalCount= aggregateFluent.Count().FirstOrDefault()?.Count ?? 0;
             }
             aggregateFluent = aggregateFluent.Skip(skip).Limit(query.PageSize);
             if (query.ReturnData)
