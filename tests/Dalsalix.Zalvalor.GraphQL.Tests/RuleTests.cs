@@ -111,10 +111,12 @@ namespace Dalsalix.Zalvalor.GraphQL.Tests
             await fixture.Client.InsertAsync(book);
 
             var nothing = await fixture.Client.DeleteAsync<Book>("{_id: 'no such book'}");
+            var noFilter = await fixture.Client.DeleteAsync<Book>("");
             fixture.As("bob", "guest");
             var notAllowed = await fixture.Client.DeleteAsync<Book>(JobTests.ById(book));
 
             Assert.Equal(new[] { "No documents found" }, nothing.ErrorMessages);
+            Assert.Equal(new[] { "Filter cannot be empty" }, noFilter.ErrorMessages);
             Assert.Equal(new[] { "User does not have enough permission to perform this operation" }, notAllowed.ErrorMessages);
         }
 

@@ -23,7 +23,8 @@ namespace Dalsalix.Zalvalor.GraphQL.Validators
             RuleFor(p => p.Filter).NotEmpty().WithMessage("Filter cannot be empty");
             RuleFor(p => p.TypeFullName).NotEmpty();
             RuleFor(p => p.TypeName).NotEmpty();
-            RuleFor(p => p).Must(HaveDocumentsToDelete).WithMessage("No documents found").Must(HavePermissionToDelete).WithMessage("User does not have enough permission to perform this operation");
+            RuleFor(p => p).Must(HaveDocumentsToDelete).WithMessage("No documents found").Must(HavePermissionToDelete).WithMessage("User does not have enough permission to perform this operation")
+                .When(p => !string.IsNullOrWhiteSpace(p.Filter));
         }
 
 
