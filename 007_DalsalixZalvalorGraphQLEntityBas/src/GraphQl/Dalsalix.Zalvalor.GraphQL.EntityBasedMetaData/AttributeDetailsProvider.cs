@@ -35,7 +35,7 @@ namespace Dalsalix.Zalvalor.GraphQL.EntityBasedMetaData
             else if (propertyType.FullName.Contains("System.Collection"))
             {
                 customTypeDetails.IsCollection = true;
-                var collectionType = propertyType.GetGenericArguments().First();
+                var collectionType = propertyType.GetGenericArguments().FirstOrDefault() ?? typeof(object);
                 customTypeDetails.ElementTypeName = collectionType.Name;
                 customTypeDetails.ElementType = collectionType;
                 customTypeDetails.IsComplexObject = !ScalerTypes.IsScaler(customTypeDetails.ElementTypeName);

@@ -35,6 +35,6 @@ public static class NotSupportedTypes
             return true;
         }
 
-        return types.Any(p => type.FullName.Contains(p));
+        return type.Namespace?.StartsWith("System") == true && types.Any(p => type.Name.Contains(p));
     }
 }

@@ -16,6 +16,7 @@ namespace Dalsalix.Zalvalor.GraphQL.EntityBasedMetaData;
 public class PdsEntityMetaDataProvider : IEntityMetaDataProvider
 {
     private List<EntityMeta> _cachedMetaData;
+    private bool _cachedRecursive;
 
     /// <summary>
     /// Gets or sets the logger for the PDS entity metadata provider.
@@ -102,8 +103,9 @@ public class PdsEntityMetaDataProvider : IEntityMetaDataProvider
     /// <returns>The entity metadata.</returns>
     public IEnumerable<EntityMeta> Get(bool recursive = false)
     {
-        if (_cachedMetaData == null)
+        if (_cachedMetaData == null || _cachedRecursive != recursive)
         {
+            PdsEntityMetaDataBuilderHelper.ClearEntityMetaList();
             Log.LogDebug("1. EntityMetaData-Build:Start Going to Build Entity Meta data from Assembly directory");
             var entityMetas = new List<EntityMeta>();
             var pdsEntityTypes = AssemblyLoaderService.GetPdsEntityTypes();
@@ -123,6 +125,7 @@ public class PdsEntityMetaDataProvider : IEntityMetaDataProvider
             Log.LogDebug("1. EntityMetaData-Build:Finished successfully.");
 
             _cachedMetaData = entityMetas.ToList();
+            _cachedRecursive = recursive;
         }
 
         return _cachedMetaData;
