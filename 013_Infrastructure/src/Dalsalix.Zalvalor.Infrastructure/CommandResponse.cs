@@ -33,6 +33,7 @@ namespace Dalsalix.Zalvalor.Infrastructure
         public void SetError(string field, string message)
         {
             ErrorMessages.Add(message);
+            Errors.Errors.Add(new ValidationFailure(field, message));
             StatusCode = CommandResponseStatusCodeEnum.Failed;
         }
     }
