@@ -64,14 +64,14 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 var entity = (EntityBase)BsonSerializer.Deserialize(collection.Find(filter).FirstOrDefault(),
                    assemblyType);
                 var changeLog = ChangeLogs.Updated(securityContext.TenantId, command.TypeName, entity.ItemId, command,
-                    entity, securityContext.UserId, securityContext.Language, entity, "Update Operation");
+                    entity, securityContext.UserId, securityContext.Language, entity, GraphqlServiceConstants.UPDATE_FLAG);
                 MainRepository
                    .SaveAsync(changeLog, "ChangeLogs").GetAwaiter().GetResult();
             }
 
             await collection.DeleteManyAsync(filter);
 
-            return ZalvalorBus.SendToExchange<GraphQlCommandResponse>("GraphQlServiceExchange", CreateEventData(command), securityContext);
+            return ZalvalorBus.SendToExchange<GraphQlCommandResponse>(GraphqlServiceConstants.GraphQlServiceExchangeName, CreateEventData(command), securityContext);
             
         }
 

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Dalsalix.Zalvalor.GraphQL.Commands;
 using Dalsalix.Zalvalor.GraphQL.Entity;
 using Dalsalix.Zalvalor.GraphQL.Infrastructure;
+using Dalsalix.Zalvalor.GraphQL.Models;
 using Dalsalix.Zalvalor.GraphQL.Validators;
 using Dalsalix.Zalvalor.Infrastructure;
 using System;
@@ -177,11 +178,11 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             await _repository.SaveAsync(entityObject, command.TypeName + "s");
             var securityContext = _securityDataProvider.GetSecurityContext();
 
-            var changeLogs = ChangeLogs.Inserted(securityContext.TenantId, command.TypeName, entityObject.ItemId, command, entityObject, securityContext.UserId, securityContext.Language, entityObject, "Insert Operation");
+            var changeLogs = ChangeLogs.Inserted(securityContext.TenantId, command.TypeName, entityObject.ItemId, command, entityObject, securityContext.UserId, securityContext.Language, entityObject, GraphqlServiceConstants.INSERT_FLAG);
 
             await _repository.SaveAsync(changeLogs, "ChangeLogs");
 
-            return _serviceClient.SendToExchange<GraphQlCommandResponse>("GraphQlServiceExchange", GraphQlDataChangeEventCreator.CreateEventData(entityObject, command), securityContext);
+            return _serviceClient.SendToExchange<GraphQlCommandResponse>(GraphqlServiceConstants.GraphQlServiceExchangeName, GraphQlDataChangeEventCreator.CreateEventData(entityObject, command), securityContext);
         }
 
         public GraphQlCommandResponse Handle(GenericInsertCommand command)

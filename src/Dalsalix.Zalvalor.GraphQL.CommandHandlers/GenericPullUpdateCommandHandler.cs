@@ -167,7 +167,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             await DoUpdateBasedOnFilter(command.TypeName, updates, filter, updateQuery, pushQuery, arrayFilter);
 
-            return ZalvalorBus.SendToExchange<GraphQlCommandResponse>("GraphQlServiceExchange", CreateEventData(command), authData);
+            return ZalvalorBus.SendToExchange<GraphQlCommandResponse>(GraphqlServiceConstants.GraphQlServiceExchangeName, CreateEventData(command), authData);
         }
 
         private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData, params BsonDocument[] queries)

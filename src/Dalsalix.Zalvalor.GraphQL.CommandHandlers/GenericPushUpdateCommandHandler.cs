@@ -107,7 +107,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             return ZalvalorBus
                     .SendToExchange<GraphQlCommandResponse>(
-                        "GraphQlServiceExchange",
+                        GraphqlServiceConstants.GraphQlServiceExchangeName,
                         CreateEventData(command),
                         authData);
         }

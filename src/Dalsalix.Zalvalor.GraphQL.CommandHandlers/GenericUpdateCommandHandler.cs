@@ -89,9 +89,9 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             await DoUpdateBasedOnFilter(command.TypeName, updates, filter, incQuery, entityType, command);
 
-            _zalvalorBus.SendToQueue<GraphQlCommandResponse>("GraphqlChangeObserver",
+            _zalvalorBus.SendToQueue<GraphQlCommandResponse>(GraphqlServiceConstants.GraphqlChangeObserverQueueName,
                 CreateChangeObserverEventData(updates, command), authData);
-            return _zalvalorBus.SendToExchange<GraphQlCommandResponse>("GraphQlServiceExchange",
+            return _zalvalorBus.SendToExchange<GraphQlCommandResponse>(GraphqlServiceConstants.GraphQlServiceExchangeName,
                 GraphQlDataChangeEventCreator.CreateEventData(command), authData);
         }
 
@@ -263,7 +263,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 var changeLogs = ChangeLogs.Updated(authData.TenantId, entityName, itemToBeUpdated.ItemId,
                     JsonConvert.DeserializeObject(JsonConvert.SerializeObject(command.EntityData),
                     _assemblyLoaderService.GetType(command.TypeFullName))
-                    , itemToBeUpdated, authData.UserId, authData.Language, itemToBeUpdated, "Update Operation", "");
+                    , itemToBeUpdated, authData.UserId, authData.Language, itemToBeUpdated, GraphqlServiceConstants.UPDATE_FLAG, "");
                 changeLogs.CommandString = JsonConvert.SerializeObject(command.EntityData);
                 _repository.SaveAsync(changeLogs, "ChangeLogs").GetAwaiter().GetResult();
             }
