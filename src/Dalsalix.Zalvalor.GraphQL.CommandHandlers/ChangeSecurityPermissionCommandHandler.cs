@@ -55,12 +55,12 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 DoArchive(command, filter);
             }
 
-            var grooupEntityCollection = mongoRepository.GetTenantDataContext()
+            var entityCollection = mongoRepository.GetTenantDataContext()
                 ?.GetCollection<BsonDocument>($"{command.EntityName}s");
-            if (grooupEntityCollection != null)
+            if (entityCollection != null)
             {
                 var updateDocument = BuildUpdateDocument(command, authData);
-                await grooupEntityCollection.UpdateManyAsync(filter, updateDocument);
+                await entityCollection.UpdateManyAsync(filter, updateDocument);
             }
 
             return new GraphQlCommandResponse();
@@ -127,7 +127,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 defaultValueInjection.Inject(archiveEntityData);
                 rowLevelSecurityInjection.Inject(archiveEntityData);
 
-                mongoRepository.GetTenantDataContext().GetCollection<EntityBase>($"EntitySecurityPermissionsArchives").InsertOne(archiveEntityData);
+                mongoRepository.GetTenantDataContext().GetCollection<EntityBase>("EntitySecurityPermissionsArchives").InsertOne(archiveEntityData);
             }
         }
     }

@@ -77,7 +77,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                     command.TimezoneOffset, command.DataSeparator, command.NewLineSeparator, command.FileId,
                     command.FileNameWithExtension);
 
-                await NotifyToClinetAsync(command.FileId, response.StatusCode.Equals(CommandResponseStatusCodeEnum.Success),
+                await NotifyToClientAsync(command.FileId, response.StatusCode.Equals(CommandResponseStatusCodeEnum.Success),
                     response.ErrorMessages.FirstOrDefault());
             }
             else
@@ -99,7 +99,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             return query.ProjectedFields.Where(f => permittedFields.Any(p => p.ColumnName == f)).ToList();
         }
 
-        private Task NotifyToClinetAsync(string fileId, bool success, string errorMessage)
+        private Task NotifyToClientAsync(string fileId, bool success, string errorMessage)
         {
             var message = new
             {

@@ -20,7 +20,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
     public class GenericInsertCommandHandler : ICommandHandler<GenericInsertCommand, GraphQlCommandResponse>
     {
         private readonly ILogger<GenericInsertCommandHandler> _logger;
-        private readonly IList<string> propertiesToNotToBeConsidered;
+        private readonly IList<string> propertiesNotToBeConsidered;
 
         private readonly IRepository _repository;
         private readonly DefaultValueInjection _defaultValueInjection;
@@ -45,7 +45,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             _rowLevelSecurityValidator = rowLevelSecurityValidator;
             _serviceClient = zalvalorBus;
             _securityDataProvider = securityContextProvider;
-            propertiesToNotToBeConsidered = GetThePropertiesToNotToBeConsidered();
+            propertiesNotToBeConsidered = GetPropertiesNotToBeConsidered();
         }
 
         public ValidationResult Validate(GenericInsertCommand command)
@@ -69,7 +69,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 try
                 {
                     object value = propertyInfo.GetValue(command.EntityData);
-                    if (value is IList || (!propertiesToNotToBeConsidered.Contains(propertyInfo.Name) && value != null && !value.GetType().FullName.Contains("System.")))
+                    if (value is IList || (!propertiesNotToBeConsidered.Contains(propertyInfo.Name) && value != null && !value.GetType().FullName.Contains("System.")))
                     {
                         _logger.LogInformation("Validating -1- " + JsonConvert.SerializeObject(value));
                         validationResult = ValidateAllChild(validationResult, value, true);
@@ -135,7 +135,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                         object value = propertyInfo.GetValue(obj);
 
                         if (value is IList || (value != null &&
-                            !propertiesToNotToBeConsidered.Contains(propertyInfo.Name) && !value.GetType().FullName.Contains("System.")))
+                            !propertiesNotToBeConsidered.Contains(propertyInfo.Name) && !value.GetType().FullName.Contains("System.")))
                         {
                             _logger.LogInformation("Validating -2- " + JsonConvert.SerializeObject(value));
                             validationResult = ValidateAllChild(validationResult, value, isInsert);
@@ -190,7 +190,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             throw new NotSupportedException();
         }
 
-        private static List<string> GetThePropertiesToNotToBeConsidered()
+        private static List<string> GetPropertiesNotToBeConsidered()
         {
             return new List<string>
             {

@@ -76,25 +76,25 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             ValidationResult validationResult = new ValidationResult();
             var mongoCollection = MongoRepository.GetTenantDataContext().GetCollection<BsonDocument>(TypeName + "s");
 
-            var FilterFinal = BsonSerializer.Deserialize<BsonDocument>(Filter);
-            var existingObject = mongoCollection.Find(FilterFinal).ToEnumerable();
-            bool flag = false;
+            var filterDocument = BsonSerializer.Deserialize<BsonDocument>(Filter);
+            var existingObject = mongoCollection.Find(filterDocument).ToEnumerable();
+            bool hasResult = false;
 
-            foreach (var dic in existingObject)
+            foreach (var document in existingObject)
             {
-                IDictionary<string, object> MutatedObject = new ExpandoObject();
+                IDictionary<string, object> mutatedObject = new ExpandoObject();
 
-                foreach (KeyValuePair<string, JToken> callback in EntityData)
+                foreach (KeyValuePair<string, JToken> field in EntityData)
                 {
-                    MutatedObject.Add(callback.Key, callback.Value);
+                    mutatedObject.Add(field.Key, field.Value);
                 }
 
-                var dictionaryForJson = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(dic.ToDictionary()));
+                var dictionaryForJson = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(document.ToDictionary()));
 
                 var properties = typeof(EntityBase).GetProperties();
                 foreach (var property in dictionaryForJson)
                 {
-                    if (properties.Any(p => p.Name == property.Key) || MutatedObject.ContainsKey(property.Key) || property.Key == "_id")
+                    if (properties.Any(p => p.Name == property.Key) || mutatedObject.ContainsKey(property.Key) || property.Key == "_id")
                     {
                         if (property.Key != "_id")
                         {
@@ -102,27 +102,25 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                         }
                         else
                         {
-                            MutatedObject["ItemId"] = property.Value;
+                            mutatedObject["ItemId"] = property.Value;
                         }
                     }
                     else
                     {
-                        MutatedObject.Add(property.Key, property.Value);
+                        mutatedObject.Add(property.Key, property.Value);
                     }
                     
                 }
-                var v = JObject.FromObject(MutatedObject).ToObject(entityType);
+                var entity = (EntityBase)JObject.FromObject(mutatedObject).ToObject(entityType);
+                ValidationResult entityValidationResult = BaseEntityValidator.IsSatisfiedby(entity, TypeName, false);
 
-                EntityBase EntityData1 = (EntityBase)v;
-                ValidationResult validationResultLocal = BaseEntityValidator.IsSatisfiedby(EntityData1, TypeName, false);
-
-                if (!flag)
+                if (!hasResult)
                 {
-                    validationResult = validationResultLocal;
-                    flag = true;
+                    validationResult = entityValidationResult;
+                    hasResult = true;
                 }
                 else
-                    validationResult = validationResult.IsValid ? validationResultLocal : validationResult;
+                    validationResult = validationResult.IsValid ? entityValidationResult : validationResult;
 
             }
             return validationResult;
@@ -173,9 +171,9 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
         private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData, params BsonDocument[] queries)
         {
             var validationResult = new ValidationResult();
-            var EntityColumnPermisssion = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
+            var entityColumnPermission = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
 
-            if (authData.Roles == null || EntityColumnPermisssion.Permissions == null || !EntityColumnPermisssion.Permissions.Any(p => authData.Roles.Contains(p)))
+            if (authData.Roles == null || entityColumnPermission.Permissions == null || !entityColumnPermission.Permissions.Any(p => authData.Roles.Contains(p)))
             {
                 validationResult.Errors.Add(new ValidationFailure("Don't have permission to update entity", "Column level security failed"));
                 return validationResult;
@@ -183,7 +181,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             foreach (var propertyInfo in updates)
             {
-                var columnPermission = UpdateIgnoredPropertyNames.Contains(propertyInfo.Key) || EntityColumnPermisssion.Attributes.Any(a => a.ColumnName == propertyInfo.Key && a.Permissions != null && a.Permissions.Any(p => authData.Roles.Contains(p)));
+                var columnPermission = UpdateIgnoredPropertyNames.Contains(propertyInfo.Key) || entityColumnPermission.Attributes.Any(a => a.ColumnName == propertyInfo.Key && a.Permissions != null && a.Permissions.Any(p => authData.Roles.Contains(p)));
                 
                 if (!columnPermission)
                 {
@@ -194,7 +192,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             foreach (var column in queries.Where(query => query != null).SelectMany(query => query.Names).Select(name => name.Split('.')[0]))
             {
-                if (UpdateIgnoredPropertyNames.Contains(column) || !EntityColumnPermisssion.Attributes.Any(a => a.ColumnName == column && a.Permissions != null && a.Permissions.Any(p => authData.Roles.Contains(p))))
+                if (UpdateIgnoredPropertyNames.Contains(column) || !entityColumnPermission.Attributes.Any(a => a.ColumnName == column && a.Permissions != null && a.Permissions.Any(p => authData.Roles.Contains(p))))
                 {
                     validationResult.Errors.Add(new ValidationFailure($"Don't have permission to update column {column}", "Column level security failed"));
                     return validationResult;

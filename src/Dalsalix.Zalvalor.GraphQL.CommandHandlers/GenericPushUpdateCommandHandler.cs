@@ -94,11 +94,11 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 }
             }
 
-            var permissonValidate = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData, command.UpdateQuery, command.PushQuery);
+            var permissionValidate = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData, command.UpdateQuery, command.PushQuery);
 
-            if (!permissonValidate.IsValid)
+            if (!permissionValidate.IsValid)
             {
-                return new GraphQlCommandResponse(permissonValidate);
+                return new GraphQlCommandResponse(permissionValidate);
             }
 
             var updates = BuildUpdatableAttributes(authData, command, entityType, entityObject);
@@ -118,14 +118,14 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             var filterCollection = MongoRepository.GetTenantDataContext().GetCollection<BsonDocument>(TypeName + "s");
             var filter = BsonSerializer.Deserialize<BsonDocument>(Filter);
             var entityData = filterCollection.Find(filter).ToEnumerable();
-            var first = false;
+            var hasResult = false;
 
             foreach (var item in entityData)
             {
-                IDictionary<string, object> ItemToUpdate = new System.Dynamic.ExpandoObject();
+                IDictionary<string, object> itemToUpdate = new System.Dynamic.ExpandoObject();
                 foreach (var data in EntityData)
                 {
-                    ItemToUpdate.Add(data.Key, data.Value);
+                    itemToUpdate.Add(data.Key, data.Value);
                 }
 
                 var dataItem = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(item.ToDictionary()));
@@ -133,23 +133,23 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 PropertyInfo[] properties = typeof(EntityBase).GetProperties();
                 foreach (var property in dataItem)
                 {
-                    if ((!properties.Any(p => p.Name == property.Key) && !ItemToUpdate.ContainsKey(property.Key)) || property.Key == "_id")
+                    if ((!properties.Any(p => p.Name == property.Key) && !itemToUpdate.ContainsKey(property.Key)) || property.Key == "_id")
                     {
-                        ItemToUpdate[property.Key == "_id" ? "ItemId" : property.Key] = property.Value;
+                        itemToUpdate[property.Key == "_id" ? "ItemId" : property.Key] = property.Value;
                     }
                 }
-                var entityObject = (EntityBase)JObject.FromObject(ItemToUpdate).ToObject(entityType);
+                var entityObject = (EntityBase)JObject.FromObject(itemToUpdate).ToObject(entityType);
 
-                var validator = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
+                var entityValidationResult = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
 
-                if (!first)
+                if (!hasResult)
                 {
-                    validate = validator;
-                    first = true;
+                    validate = entityValidationResult;
+                    hasResult = true;
                 }
                 else
                 {
-                    validate = validate.IsValid ? validator : validate;
+                    validate = validate.IsValid ? entityValidationResult : validate;
                 }
             }
             return validate;
@@ -158,10 +158,10 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
         private async Task<ValidationResult> ValidateColumnLevelSecurity(string entityType, JObject updates, SecurityContext authData, params string[] queries)
         {
             ValidationResult validationResult = new ValidationResult();
-            var entityColumnPermisssion = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
+            var entityColumnPermission = await RedisCacheStorage.Get<EntityColumnPermisssion>(entityType);
 
-            if (authData.Roles == null || entityColumnPermisssion.Permissions == null
-                || !entityColumnPermisssion.Permissions.Any(p => authData.Roles.Contains(p)))
+            if (authData.Roles == null || entityColumnPermission.Permissions == null
+                || !entityColumnPermission.Permissions.Any(p => authData.Roles.Contains(p)))
             {
                 validationResult.Errors.Add(new ValidationFailure("Don't have permission to update entity", "Column level security failed"));
                 return validationResult;
@@ -172,7 +172,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 if (UpdateIgnoredPropertyNames.Contains(propertyInfo.Key))
                     continue;
 
-                if (!entityColumnPermisssion.Attributes.Any(a =>
+                if (!entityColumnPermission.Attributes.Any(a =>
                     a.ColumnName == propertyInfo.Key && a.Permissions != null &&
                     a.Permissions.Any(p => authData.Roles.Contains(p))))
                 {
@@ -184,7 +184,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             foreach (var column in queries.Where(query => !string.IsNullOrWhiteSpace(query))
                          .SelectMany(query => BsonSerializer.Deserialize<BsonDocument>(query).Names).Select(name => name.Split('.')[0]))
             {
-                if (UpdateIgnoredPropertyNames.Contains(column) || !entityColumnPermisssion.Attributes.Any(a =>
+                if (UpdateIgnoredPropertyNames.Contains(column) || !entityColumnPermission.Attributes.Any(a =>
                     a.ColumnName == column && a.Permissions != null &&
                     a.Permissions.Any(p => authData.Roles.Contains(p))))
                 {
@@ -236,12 +236,12 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             if (!string.IsNullOrWhiteSpace(command.UpdateQuery))
             {
-                document.Add("$set", MakeUpdateQueryBosnDocument(command.UpdateQuery, command.TypeFullName, hasArrayFilter));
+                document.Add("$set", MakeUpdateQueryBsonDocument(command.UpdateQuery, command.TypeFullName, hasArrayFilter));
             }
 
             if (!string.IsNullOrWhiteSpace(command.PushQuery))
             {
-                document.Add("$push", MakePushQueryBosnDocument(command.PushQuery, command.TypeFullName, hasArrayFilter));
+                document.Add("$push", MakePushQueryBsonDocument(command.PushQuery, command.TypeFullName, hasArrayFilter));
             }
 
             var persistenceCollection = MongoRepository.GetTenantDataContext()
@@ -262,7 +262,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                     .UpdateManyAsync(filter, document);           
         }
 
-        private BsonDocument MakeUpdateQueryBosnDocument(string query, string typeFullName, bool hasArrayFilter)
+        private BsonDocument MakeUpdateQueryBsonDocument(string query, string typeFullName, bool hasArrayFilter)
         {
             if (hasArrayFilter)
             {
@@ -271,34 +271,34 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             try
             {
-                var Type = AssemblyLoaderService.GetType(typeFullName);
-                var Query = JObject.Parse(query);
-                Dictionary<string, object> Attr = new Dictionary<string, object>();
+                var entityType = AssemblyLoaderService.GetType(typeFullName);
+                var parsedQuery = JObject.Parse(query);
+                Dictionary<string, object> attributes = new Dictionary<string, object>();
                 string parent = string.Empty;
 
-                foreach (var item in Query)
+                foreach (var item in parsedQuery)
                 {
                     if (item.Value != null && item.Key.Contains(".$."))
                     {
                         var column = item.Key.Split(".$.");
                         parent = column[0];
-                        Attr.Add(column[1], item.Value);
+                        attributes.Add(column[1], item.Value);
                     }
                 }
-                Dictionary<string, IEnumerable<Dictionary<string, object>>> Upd = new Dictionary<string, IEnumerable<Dictionary<string, object>>>();
-                Upd.Add(parent, new Dictionary<string, object>[] { Attr });
+                Dictionary<string, IEnumerable<Dictionary<string, object>>> parentUpdate = new Dictionary<string, IEnumerable<Dictionary<string, object>>>();
+                parentUpdate.Add(parent, new Dictionary<string, object>[] { attributes });
 
-                var Token = JObject.Parse(JsonConvert.SerializeObject(Upd));
-                var Obj = Token.ToObject(Type);
+                var token = JObject.Parse(JsonConvert.SerializeObject(parentUpdate));
+                var entity = token.ToObject(entityType);
                 var doc = new BsonDocument(true);
 
-                foreach (var item in Token)
+                foreach (var item in token)
                 {
-                    doc = ((IEnumerable<object>)Type.GetProperty(item.Key).GetValue(Obj)).FirstOrDefault().ToBsonDocument();
+                    doc = ((IEnumerable<object>)entityType.GetProperty(item.Key).GetValue(entity)).FirstOrDefault().ToBsonDocument();
                     doc.Remove("_t");
                 }
 
-                foreach (var key in Attr.Keys)
+                foreach (var key in attributes.Keys)
                 {
                     if (!doc.Contains(".$."))
                     {
@@ -314,7 +314,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             catch { return BsonSerializer.Deserialize<BsonDocument>(query); }
         }
 
-        private BsonDocument MakePushQueryBosnDocument(string query, string typeFullName, bool hasArrayFilter)
+        private BsonDocument MakePushQueryBsonDocument(string query, string typeFullName, bool hasArrayFilter)
         {
             if (hasArrayFilter)
             {
@@ -323,22 +323,22 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
             try
             {
-                var Type = AssemblyLoaderService.GetType(typeFullName);
-                var Query = JObject.Parse(Regex.Replace(query, @"\b_id\b(?=['""]?\s*:)", "ItemId"));
-                Dictionary<string, object> Attr = new Dictionary<string, object>();
+                var entityType = AssemblyLoaderService.GetType(typeFullName);
+                var parsedQuery = JObject.Parse(Regex.Replace(query, @"\b_id\b(?=['""]?\s*:)", "ItemId"));
+                Dictionary<string, object> attributes = new Dictionary<string, object>();
 
-                foreach (var item in Query)
+                foreach (var item in parsedQuery)
                 {
-                    Attr.Add(item.Key, new IEnumerable<dynamic>[] { item.Value });
+                    attributes.Add(item.Key, new IEnumerable<dynamic>[] { item.Value });
                 }
 
-                var Token = JObject.Parse(JsonConvert.SerializeObject(Attr));
-                var Obj = Token.ToObject(Type);
+                var token = JObject.Parse(JsonConvert.SerializeObject(attributes));
+                var entity = token.ToObject(entityType);
                 var pushDoc = new BsonDocument(true);
 
-                foreach (var item in Token)
+                foreach (var item in token)
                 {
-                    var doc = ((IEnumerable<object>)Type.GetProperty(item.Key).GetValue(Obj)).FirstOrDefault().ToBsonDocument();
+                    var doc = ((IEnumerable<object>)entityType.GetProperty(item.Key).GetValue(entity)).FirstOrDefault().ToBsonDocument();
                     doc.Remove("_t");
                     pushDoc.Add(item.Key, doc);
                 }
@@ -383,8 +383,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
         {
             try
             {
-                var gerenerated = update.Value.ToBsonDocument().AsBsonValue["_v"];
-                return new BsonDocument(update.Key, gerenerated);
+                return new BsonDocument(update.Key, update.Value.ToBsonDocument().AsBsonValue["_v"]);
             }
             catch {
                 var serialized = BsonSerializer.Deserialize<T>(JsonConvert.SerializeObject(update.Value));

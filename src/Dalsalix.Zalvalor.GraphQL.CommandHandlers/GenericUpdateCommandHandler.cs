@@ -37,7 +37,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             ISecurityContextProvider securityDataProvider,
             IBaseEntityValidator baseEntityValidator,
             IServiceClient zalvalorBus,
-            IAssemblyLoaderService assemblyLoaderService, Dalsalix.Zalvalor.Infrastructure.IRepository rrepository,
+            IAssemblyLoaderService assemblyLoaderService, IRepository mainRepository,
             EntityCache entityCache)
         {
             _redisCacheStorage = redisCacheStorage;
@@ -45,7 +45,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             _baseEntityValidator = baseEntityValidator;
             _zalvalorBus = zalvalorBus;
             _mongoRepository = repository;
-            _repository = rrepository;
+            _repository = mainRepository;
             _assemblyLoaderService = assemblyLoaderService;
             this.entityCache = entityCache;
         }
@@ -123,7 +123,7 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             FilterDefinition<BsonDocument> filter = BsonSerializer.Deserialize<BsonDocument>(Filter);
             IEnumerable<BsonDocument> documents = collection.Find(filter).ToEnumerable();
 
-            var isReturned = false;
+            var hasResult = false;
             foreach (var document in documents)
             {
                 IDictionary<string, object> mergedData = new ExpandoObject();
@@ -152,16 +152,16 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
 
 
                 EntityBase entityToValidate = (EntityBase)JObject.FromObject(mergedData).ToObject(entityType);
-                ValidationResult validationresult =
+                ValidationResult entityValidationResult =
                     _baseEntityValidator.IsSatisfiedby(entityToValidate, TypeName, false);
-                if (isReturned == false)
+                if (hasResult == false)
                 {
-                    result = validationresult;
-                    isReturned = true;
+                    result = entityValidationResult;
+                    hasResult = true;
                 }
                 else
                 {
-                    result = result.IsValid == false ? result : validationresult;
+                    result = result.IsValid == false ? result : entityValidationResult;
                 }
             }
 
@@ -229,11 +229,11 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             {
                 if (!UpdateIgnoredPropertyNames.Contains(propertyInfo.Key))
                 {
-                    var prop = entityType.GetProperty(propertyInfo.Key)
+                    var value = entityType.GetProperty(propertyInfo.Key)
                         ?.GetValue(entityObject, null);
 
 
-                    updates.Add(propertyInfo.Key, prop);
+                    updates.Add(propertyInfo.Key, value);
                 }
             }
 
@@ -252,9 +252,9 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             IMongoCollection<BsonDocument> collection =
                 _mongoRepository.GetTenantDataContext().GetCollection<BsonDocument>(entityName + "s");
 
-            var filterdItemsCount = collection.Find(filter).CountDocuments();
+            var filteredItemsCount = collection.Find(filter).CountDocuments();
 
-            if (filterdItemsCount == 1)
+            if (filteredItemsCount == 1)
             {
                 var itemToBeUpdated = (EntityBase)BsonSerializer.Deserialize(collection
                         .Find(filter).FirstOrDefault(), entityType);
@@ -283,11 +283,11 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
                 }
                 else
                 {
-                    var type = item.Value.GetType().Namespace;
+                    var nameSpace = item.Value.GetType().Namespace;
                     var valueType = item.Value.GetType();
-                    if (type.ToLower().StartsWith("system"))
+                    if (nameSpace.ToLower().StartsWith("system"))
                     {
-                        bsonFieldUpdate = type == "System.Collections.Generic"
+                        bsonFieldUpdate = nameSpace == "System.Collections.Generic"
                             ? ConvertBsonDocument<BsonArray>(item)
                             : new BsonDocument(item.Key, BsonValue.Create(item.Value));
                     }
@@ -319,12 +319,12 @@ namespace Dalsalix.Zalvalor.GraphQL.CommandHandlers
             }
         }
 
-        private static EntityUpdated CreateChangeObserverEventData(Dictionary<string, object> Updates,
+        private static EntityUpdated CreateChangeObserverEventData(Dictionary<string, object> updates,
             GenericUpdateCommand command)
         {
             return new EntityUpdated
             {
-                AfterUpdate = Updates,
+                AfterUpdate = updates,
                 EntityName = command.TypeName,
                 EntityFullName = command.TypeFullName,
                 Filter = command.Filter,
