@@ -43,8 +43,8 @@ namespace Dalsalix.Zalvalor.GraphQL.EntityBasedMetaData
             }
             else if (propertyType.FullName.Contains("Nulla"))
             {
-                var genericTypeDef = Nullable.GetUnderlyingType(propertyType);
-                var isNullable = genericTypeDef != null;
+                var underlyingType = Nullable.GetUnderlyingType(propertyType);
+                var isNullable = underlyingType != null;
                 if (isNullable)
                 {
                     customTypeDetails = Get(propertyType.GetGenericArguments().First());

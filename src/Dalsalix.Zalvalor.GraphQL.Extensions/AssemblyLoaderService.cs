@@ -12,20 +12,20 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
 {
     public class AssemblyLoaderService : IAssemblyLoaderService
     {
-        private static readonly IDictionary<string, Type> primaryEntityDefinations =
+        private static readonly IDictionary<string, Type> primaryEntityDefinitions =
             new SortedDictionary<string, Type>();
         public Type GetType(string typeFullName)
         {
-            if (!primaryEntityDefinations.ContainsKey(typeFullName))
+            if (!primaryEntityDefinitions.ContainsKey(typeFullName))
             {
                 return null;
             }
-            return primaryEntityDefinations[typeFullName];
+            return primaryEntityDefinitions[typeFullName];
         }
 
         public Type GetEntityType(string entityName)
         {
-            return primaryEntityDefinations.Values.FirstOrDefault(value => value.Name.Equals(entityName));
+            return primaryEntityDefinitions.Values.FirstOrDefault(value => value.Name.Equals(entityName));
         }
 
         public static void ScanPrimaryEntities(string entityAssemblyRootDirectory, ILogger<TypeLoader> logger, List<Type> EntityTypes = null, bool fromAppRootFolder = true)
@@ -48,14 +48,14 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
 
             foreach (var entityType in entityTypes)
             {
-                if (!primaryEntityDefinations.Any(x => x.Key.Equals(entityType.FullName, StringComparison.InvariantCultureIgnoreCase)))
+                if (!primaryEntityDefinitions.Any(x => x.Key.Equals(entityType.FullName, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     LookupBsonClassMap(entityType);
-                    primaryEntityDefinations.Add(entityType.FullName, entityType);
+                    primaryEntityDefinitions.Add(entityType.FullName, entityType);
                     logger.LogInformation($"Entity {entityType.FullName} is loaded");
                 }
             }
-            logger.LogInformation(string.Format("Scanner found a total of {0} entities.", primaryEntityDefinations.Count()));
+            logger.LogInformation(string.Format("Scanner found a total of {0} entities.", primaryEntityDefinitions.Count()));
         }
 
         public static void ScanTagValidators(IServiceCollection container, string rootDirectory, ILogger<TypeLoader> logger, List<Type> tagValidatorTypes, bool fromAppRootFolder = true)
@@ -89,7 +89,7 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
         }
         public IEnumerable<Type> GetPdsEntityTypes()
         {
-            return primaryEntityDefinations.Values
+            return primaryEntityDefinitions.Values
                 .Where(p =>
                     typeof(ZalvalorRootEntityBase).IsAssignableFrom(p) &&
                     typeof(IRowLevelSecurity).IsAssignableFrom(p) &&

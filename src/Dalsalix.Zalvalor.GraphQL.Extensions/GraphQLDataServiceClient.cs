@@ -79,9 +79,8 @@ namespace Dalsalix.Zalvalor.GraphQL.Extensions
         public Task<bool> ExistsAsync(string entityName, string filter)
         {
             var collection = this.zalvalorMongoDbDataContextProvider.GetTenantDataContext().GetCollection<BsonDocument>(entityName + "s");
-            var builder2 = BsonSerializer.Deserialize<BsonDocument>(filter);
             var builder = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter<BsonDocument>(
-                builder2,
+                BsonSerializer.Deserialize<BsonDocument>(filter),
                 PdsActionEnum.Read,
                 this.securityContextProvider.GetSecurityContext(),
                 this.securityContextProvider.GetSecurityContext().Roles.ToList());

@@ -17,7 +17,7 @@ public class TagValidator : AbstractValidator<string>
             .Must(NotExceedMaxLength).WithMessage($"Tag Length should not be more than {MaximumTagLength}.")
             .Must(NotStartWithSpace).WithMessage("Tag should not begin with space.")
             .Must(NotEndWithSpace).WithMessage("Tag should not end with space.")
-            .Must(NotContainInvalidCaharacters)
+            .Must(NotContainInvalidCharacters)
             .WithMessage(
                 "One ore more invalid character found in tag some of your tag names." +
                 "Use only alphaneumaric English letters.")
@@ -33,17 +33,17 @@ public class TagValidator : AbstractValidator<string>
         return spaceCount + 1 == requiredSpace;
     }
 
-    private bool NotContainInvalidCaharacters(string tag)
+    private bool NotContainInvalidCharacters(string tag)
     {
-        foreach (var alphabet in tag)
+        foreach (var character in tag)
         {
-            if (alphabet < 'a' || alphabet > 'z')
+            if (character < 'a' || character > 'z')
             {
-                if (alphabet < 'A' || alphabet > 'Z')
+                if (character < 'A' || character > 'Z')
                 {
-                    if (alphabet < '0' || alphabet > '9')
+                    if (character < '0' || character > '9')
                     {
-                        if (alphabet == ' ' || alphabet == '-') continue;
+                        if (character == ' ' || character == '-') continue;
 
                         return false;
                     }

@@ -25,10 +25,10 @@ public class UpdateWithFilterValidator : AbstractValidator<EntityBase>
         RuleForEach(u => u.Tags)
             .SetValidator(tagValidator);
 
-        RuleFor(u => u.ItemId).Must(HavePreviledgeToUpdate).WithMessage("Current user does not have permission to update the entity");
+        RuleFor(u => u.ItemId).Must(HavePrivilegeToUpdate).WithMessage("Current user does not have permission to update the entity");
     }
 
-    private bool HavePreviledgeToUpdate(EntityBase entity, string arg)
+    private bool HavePrivilegeToUpdate(EntityBase entity, string arg)
     {
         var securityContext = securityContextProvider.GetSecurityContext();
         

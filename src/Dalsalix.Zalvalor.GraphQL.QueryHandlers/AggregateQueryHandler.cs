@@ -95,14 +95,14 @@ namespace Dalsalix.Zalvalor.GraphQL.QueryHandlers
         private bool CheckConfigIfFilterIsMarkedToDeleteEnable()
         {
 
-            FilterDefinition<PdsConfig> filters = Builders<PdsConfig>.Filter.Empty;
+            FilterDefinition<PdsConfig> filter = Builders<PdsConfig>.Filter.Empty;
 
-            PdsConfig permission = _repository.GetTenantDataContext().GetCollection<PdsConfig>("PdsConfigs")
-                .Find(filters).FirstOrDefault();
+            PdsConfig pdsConfig = _repository.GetTenantDataContext().GetCollection<PdsConfig>("PdsConfigs")
+                .Find(filter).FirstOrDefault();
             
-            if (null!=permission)
+            if (null!=pdsConfig)
             {
-                return permission.FilterIsMarkedToDelete;
+                return pdsConfig.FilterIsMarkedToDelete;
                 
             }
 

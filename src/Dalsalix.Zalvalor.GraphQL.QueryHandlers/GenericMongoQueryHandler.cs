@@ -84,7 +84,7 @@ namespace Dalsalix.Zalvalor.GraphQL.QueryHandlers
                var  cursor=collection.Find(filter, findOptions).Project(projection).Sort(sortDocument).Skip(query.PageSize * (query.PageNumber - 1)).Limit(query.PageSize).ToEnumerable();
                var type = _assemblyLoaderService.GetType(query.EntityMeta.FullName);
                response.Data =
-                   cursor.Select(item => (dynamic)BsonSerializer.Deserialize(item, type));
+                   cursor.Select(item => BsonSerializer.Deserialize(item, type));
                
 
             }
@@ -143,14 +143,14 @@ namespace Dalsalix.Zalvalor.GraphQL.QueryHandlers
         private bool CheckConfigIfFilterIsMarkedToDeleteEnable()
         {
 
-            FilterDefinition<PdsConfig> filters = Builders<PdsConfig>.Filter.Empty;
+            FilterDefinition<PdsConfig> filter = Builders<PdsConfig>.Filter.Empty;
 
-            PdsConfig permission = this._mongoRepository.GetTenantDataContext().GetCollection<PdsConfig>("PdsConfigs")
-                .Find(filters).FirstOrDefault();
+            PdsConfig pdsConfig = this._mongoRepository.GetTenantDataContext().GetCollection<PdsConfig>("PdsConfigs")
+                .Find(filter).FirstOrDefault();
             
-            if (null!=permission)
+            if (null!=pdsConfig)
             {
-                return permission.FilterIsMarkedToDelete;
+                return pdsConfig.FilterIsMarkedToDelete;
                 
             }
 

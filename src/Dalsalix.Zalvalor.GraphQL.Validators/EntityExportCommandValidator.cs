@@ -41,23 +41,22 @@ namespace Dalsalix.Zalvalor.GraphQL.Validators
             {
                 return false;
             }
-            var fieldsCan = userReadableData.UserReadableFields.ToList();
-            fieldsCan.Add("ItemId");
-            userReadableData.UserReadableFields = fieldsCan.ToArray();
+            var readableFields = userReadableData.UserReadableFields.ToList();
+            readableFields.Add("ItemId");
+            userReadableData.UserReadableFields = readableFields.ToArray();
             return !query.ProjectedFields.Any(s => !userReadableData.UserReadableFields.Contains(s));
         }
 
         private async Task<bool> HasEntityPermissionToSelect(ExportEntityDataCommand query, CancellationToken cancellationToken)
             {
                 var entityPermission = await RedisCacheStorage.Get<EntityColumnPermisssion>( query.EntityName,"");
-                var requestSecurityContext = SecurityDataProvider.GetSecurityContext().Roles;
+                var roles = SecurityDataProvider.GetSecurityContext().Roles;
                 if (entityPermission == null || entityPermission.Permissions == null)
                 {
                     return false;
                 }
                 var allowedPermissions = entityPermission.Permissions.ToList();
-                SecurityDataProvider.GetSecurityContext();
-                return allowedPermissions.Any(p => requestSecurityContext?.Contains(p) == true);
+                return allowedPermissions.Any(p => roles?.Contains(p) == true);
             }
     }
 }
